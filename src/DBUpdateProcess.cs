@@ -39,7 +39,7 @@ namespace Updater.Database.Data
             _Params = processparams;
             Task = processparams.Task;
 
-            p = new ProcessDatabase( new ConfigureParams() { DataServerName = _Params.ServerName, DataBaseName = _Params.DataBaseName, ConnectionType = (_Params.ConnectionType == DBUpdateParams.SqlConnectionType.windows ? ConfigureParams.DBConnectionType.windows : ConfigureParams.DBConnectionType.sql), DataUserName = _Params.UserId, DataPassword = _Params.Password }, null );
+            p = new ProcessDatabase( new ConfigureParams() { DataServerName = _Params.ServerName, DataBaseName = _Params.DataBaseName, ConnectionType = (_Params.ConnectionType == DBUpdateParams.SqlConnectionType.windows ? ConfigureParams.DBConnectionType.Windows : ConfigureParams.DBConnectionType.sql), DataUserName = _Params.UserId, DataPassword = _Params.Password }, null );
         }
 
         private DBUpdateParams.TaskType Task = DBUpdateParams.TaskType.Update;
@@ -282,7 +282,7 @@ namespace Updater.Database.Data
             var _check = "";
             // A length or precision suffix is added only when typename equals systypename.
             // User-defined types already carry their size. For example, NVARCHAR with max_length
-            // 50 gives "NVARCHAR(50)", and NUMERIC with precision 18 and scale 2 gives
+            // 100 gives "NVARCHAR(50)", and NUMERIC with precision 18 and scale 2 gives
             // "NUMERIC(18,2)".
             if (_modelColumn.Attributes["systypename"].Value.ToUpper() == _modelColumn.Attributes["typename"].Value.ToUpper())
             {
@@ -292,9 +292,9 @@ namespace Updater.Database.Data
                     case "NVARCHAR":
                     case "VARBINARY":
                     case "NVARBINARY":
-                        // max_length is copied as given; in the catalog, nvarchar stores bytes (2
-                        // per character) and -1 means MAX.
-                        _type += string.Format("({0})", _modelColumn.Attributes["max_length"].Value);
+                        // max_length is in bytes as the catalog gives it (MAX for -1); nvarchar
+                        // stores 2 bytes per character, so its length is half of it.
+                        _type += string.Format("({0})", _modelColumn.Attributes["systypename"].Value.ToUpper() != "NVARCHAR" || _modelColumn.Attributes["max_length"].Value == "MAX" ? _modelColumn.Attributes["max_length"].Value : (int.Parse(_modelColumn.Attributes["max_length"].Value) / 2).ToString());
                         break;
                     case "NUMERIC":
                         _type += string.Format("({0},{1})",
@@ -459,7 +459,7 @@ namespace Updater.Database.Data
                                 case "NVARCHAR":
                                 case "VARBINARY":
                                 case "NVARBINARY":
-                                    Type += string.Format("({0})", _columnTable.Attributes["max_length"].Value);
+                                    Type += string.Format("({0})", _columnTable.Attributes["systypename"].Value.ToUpper() != "NVARCHAR" || _columnTable.Attributes["max_length"].Value == "MAX" ? _columnTable.Attributes["max_length"].Value : (int.Parse(_columnTable.Attributes["max_length"].Value) / 2).ToString());
                                     break;
                                 case "NUMERIC":
                                     Type += string.Format("({0},{1})",

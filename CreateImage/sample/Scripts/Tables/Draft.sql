@@ -1,0 +1,1 @@
+CREATE TABLE dbo.Draft (Id INT NOT NULL);
