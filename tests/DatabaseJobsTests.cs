@@ -25,9 +25,7 @@ namespace Updater.Database.Tests
             return doc;
         }
 
-        static string LogText => File.ReadAllText(Path.Combine(Image.Bin, "Logs", DateTime.Now.ToString("yyyy_MM_dd"), "Logger.log"));
-
-        static void ClearLog() => File.Delete(Path.Combine(Image.Bin, "Logs", DateTime.Now.ToString("yyyy_MM_dd"), "Logger.log"));
+        static string LogFile => Path.Combine(Image.Bin, "Logs", DateTime.Now.ToString("yyyy_MM_dd"), "Logger.log");
 
         [Fact]
         public void ImageProgramWritesModelScriptsAndDropsItsDatabase()
@@ -53,13 +51,13 @@ namespace Updater.Database.Tests
         [Fact]
         public void ExampleCreatesDatabaseFromImage()
         {
-            ClearLog();
+            File.Delete(LogFile);
             var (exitCode, output) = Image.Run("Updater.Database.Example.exe", $"{Image.Server} ShopCreate sa secret Create");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Готово", output);
             Assert.Equal(Image.Shape(Load("Data/model.xml")), Image.Shape(Image.Model("ShopCreate")));
-            string log = LogText;
+            string log = File.ReadAllText(LogFile);
             foreach (string file in new[] { "Common/Settings.sql", "PreUpdate/Prepare.sql", "Init/Fill.sql", "PostUpdate/Done.sql" })
                 Assert.Contains("Файл : " + file, log);
             Assert.Contains("Поднятие скрипта : " + Image.Scripts + "Objects/CustomerOrders.sql", log);

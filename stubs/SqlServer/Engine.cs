@@ -399,13 +399,8 @@ namespace Updater.Database.Stubs.SqlServer
                     }
                     string name = Accept("CONSTRAINT") ? Name() : null;
                     var one = new List<string> { column.Name };
-                    if (Accept("PRIMARY") || Accept("UNIQUE"))
-                    {
-                        int kind = tokens[p - 1].Value.ToUpper() == "PRIMARY" ? 1 : 2;
-                        if (kind == 1) Expect("KEY");
-                        if (!Accept("CLUSTERED")) Accept("NONCLUSTERED");
-                        constraints.Add(t => new Constraint { Kind = kind, Name = name, Columns = one });
-                    }
+                    int kind = Key();
+                    if (kind > 0) constraints.Add(t => new Constraint { Kind = kind, Name = name, Columns = one });
                     else if (Accept("DEFAULT"))
                     {
                         string text = Expression();
@@ -453,11 +448,9 @@ namespace Updater.Database.Stubs.SqlServer
             Func<Table, Constraint> TableConstraint()
             {
                 string name = Accept("CONSTRAINT") ? Name() : null;
-                if (Accept("PRIMARY") || Accept("UNIQUE"))
+                int kind = Key();
+                if (kind > 0)
                 {
-                    int kind = tokens[p - 1].Value.ToUpper() == "PRIMARY" ? 1 : 2;
-                    if (kind == 1) Expect("KEY");
-                    if (!Accept("CLUSTERED")) Accept("NONCLUSTERED");
                     List<string> columns = NameList();
                     return t => new Constraint { Kind = kind, Name = name, Columns = columns };
                 }
@@ -482,6 +475,18 @@ namespace Updater.Database.Stubs.SqlServer
                     return t => new Constraint { Kind = 5, Name = name, Text = text, Columns = { column }, OnColumn = true };
                 }
                 throw Syntax();
+            }
+
+            /// <summary>
+            /// PRIMARY KEY or UNIQUE, then CLUSTERED or NONCLUSTERED: gives the constraint's kind,
+            /// 1 or 2, or 0 when neither stands here.
+            /// </summary>
+            int Key()
+            {
+                int kind = Accept("PRIMARY") ? 1 : Accept("UNIQUE") ? 2 : 0;
+                if (kind == 1) Expect("KEY");
+                if (kind > 0 && !Accept("CLUSTERED")) Accept("NONCLUSTERED");
+                return kind;
             }
 
             Func<Table, Constraint> References(string name, List<string> columns)
