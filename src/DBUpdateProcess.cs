@@ -476,10 +476,10 @@ namespace Updater.Database.Data
                             }
                         }
 
-                        // ALTER COLUMN gives no NULL or NOT NULL, so SQL Server's default
-                        // nullability applies and the model's is_nullable is not restored here.
-                        _query += string.Format("ALTER TABLE [{0}].[{1}] ALTER COLUMN [{2}] {3};\n",
-                            _modelTable.Attributes["schema"].Value, _modelTable.Attributes["name"].Value, _columnTable.Attributes["name"].Value, Type);
+                        // ALTER COLUMN gives the model's NULL or NOT NULL, as PrepareColumn does.
+                        _query += string.Format("ALTER TABLE [{0}].[{1}] ALTER COLUMN [{2}] {3}{4};\n",
+                            _modelTable.Attributes["schema"].Value, _modelTable.Attributes["name"].Value, _columnTable.Attributes["name"].Value, Type,
+                            _columnTable.Attributes["is_nullable"].Value.ToUpper() == @"False".ToUpper() ? " NOT NULL" : " NULL");
                     }
                 });
 

@@ -32,9 +32,9 @@ namespace Updater.Database.Tests
         {
             Assert.Equal(0, Image.ExitCode);
             XmlDocument model = Load("Data/model.xml");
-            Assert.Equal("dbo.Customers | Card xml -1 0 0 False , Email varchar 100 0 0 False , Id int 4 10 0 True , Name nvarchar 100 0 0 False  | Id 1 1 | "
+            Assert.Equal("dbo.Customers | Card xml -1 0 0 True False , Email varchar 100 0 0 True False , Id int 4 10 0 False True , Name nvarchar 100 0 0 False False  | Id 1 1 | "
                 + "PK_Customers, UQ_Customers_Email |  |  | IX_Customers_Name NONCLUSTERED Name,\n"
-                + "dbo.Orders | CustomerId int 4 10 0 False , Id int 4 10 0 True , Note nvarchar MAX 0 0 False , Total numeric 9 12 2 False (0) | Id 10 5 | "
+                + "dbo.Orders | CustomerId int 4 10 0 False False , Id int 4 10 0 False True , Note nvarchar MAX 0 0 True False , Total numeric 9 12 2 False False (0) | Id 10 5 | "
                 + "CK_Orders_Total, DF_Orders_Total, FK_Orders_Customers, PK_Orders | FK_Orders_Customers CustomerId Customers Id | "
                 + "CK_Orders_Total (Total >= 0) | IX_Orders_Customer NONCLUSTERED CustomerId,", Image.Shape(model));
             Assert.Contains("CREATE VIEW dbo.CustomerOrders", model.SelectSingleNode("UpdateList/Objects/Object").InnerText);
@@ -100,7 +100,7 @@ namespace Updater.Database.Tests
 
             Assert.True(database.FreeFileScriptExecute(script, true));
             database.FreeScriptExecute("ALTER TABLE dbo.A ADD Name NVARCHAR(20) NULL;");
-            Assert.Equal("dbo.A | Id int 4 10 0 False , Name nvarchar 40 0 0 False  |  |  |  |  | \ndbo.B | Id int 4 10 0 False  |  |  |  |  | ",
+            Assert.Equal("dbo.A | Id int 4 10 0 False False , Name nvarchar 40 0 0 True False  |  |  |  |  | \ndbo.B | Id int 4 10 0 False False  |  |  |  |  | ",
                 Image.Shape(Image.Model("Scratch")));
             // A failing script reports false: sqlcmd's errors come on its standard error.
             Assert.False(database.FreeFileScriptExecute(script, true));
