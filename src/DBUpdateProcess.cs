@@ -232,8 +232,8 @@ namespace Updater.Database.Data
                 });
 
 
-            // Any database column missing from the model is dropped. The match by name is
-            // case-sensitive, so a column whose case differs from the model is dropped as well.
+            // Any database column missing from the model is dropped. The match by name ignores
+            // case, as the add step's does.
             Logger.Instanse.WriteLine("Удаление устаревших колонок таблиц");
             // удаляем устаревшие поля
             doc.SelectNodes(@"UpdateList/Tables/Table").OfType<XmlNode>().ToList().ForEach(_table =>
@@ -252,7 +252,7 @@ namespace Updater.Database.Data
 
                         _ColumnsModelDB.ForEach(_x =>
                         {
-                            XmlNode _y = _ColumnsModel.Find(x => x.Attributes["name"].Value.ToString() == _x["name"].ToString());
+                            XmlNode _y = _ColumnsModel.Find(x => x.Attributes["name"].Value.ToString().ToUpper() == _x["name"].ToString().ToUpper());
                             if (_y == null)
                             {
                                 p.FreeScriptExecute((string.Format("ALTER TABLE [{0}].[{1}] DROP COLUMN [{2}];", _tableDB["schema"], _tableDB["name"], _x["name"])));
@@ -385,7 +385,7 @@ namespace Updater.Database.Data
                         List<string> _newColumns = new List<string>();
                         _modelTable.SelectNodes(@"Columns/Column").OfType<XmlNode>().ToList().ForEach(_modelColumn =>
                         {
-                            // Column names are compared without regard to case here, unlike the
+                            // Column names are compared without regard to case here, as in the
                             // drop step.
                             if (_columnsDB == null || (_columnsDB != null && _columnsDB.FindAll(x => x["name"].ToString().ToUpper() == _modelColumn.Attributes["name"].Value.ToString().ToUpper()).Count == 0))
                             {
@@ -518,7 +518,7 @@ namespace Updater.Database.Data
                 _modelTable.SelectNodes(@"Constraints/Constraint").OfType<XmlNode>().ToList().Where(
                     x => (x.Attributes["primarykey"].Value == "1"
                     || x.Attributes["uniquekey"].Value == "1")
-                    && (x.Attributes["defaultkey"].Value == "0" && x.Attributes["istablekey"].Value == "1"
+                    && (x.Attributes["defaultkey"].Value == "0" && (x.Attributes["istablekey"].Value == "1" || x.Attributes["iscolumnkey"].Value == "1")
                     && x.Attributes["referencekey"].Value == "0")).ToList().ForEach(_modelColumnConstraint =>
                         {
                             if (_modelColumnConstraint.Attributes["uniquekey"].Value == "1")

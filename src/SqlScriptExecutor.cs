@@ -52,6 +52,9 @@ namespace Updater.Database.Data
             string LogArguments = Info.Arguments.Replace($"-P {Params.DataPassword} ", "-P ***** ");
             Logger.Instanse.WriteLine($"Execute : {Info.FileName} {LogArguments}");
             Boolean Res = Exec.Start();
+            // Standard error is read in the background while standard output is read below, so
+            // sqlcmd never stalls on a full pipe.
+            var ErrorText = Exec.StandardError.ReadToEndAsync();
             // The wait is capped at 30 seconds; the output loops below still block until the
             // process closes its streams.
             if (isWait) Exec.WaitForExit(30000);
@@ -66,10 +69,11 @@ namespace Updater.Database.Data
 
             // Any text on stderr counts as failure, since -r1 routes error messages there; the
             // exit code is never checked.
-            while (!Exec.StandardError.EndOfStream)
+            StringReader Errors = new StringReader(ErrorText.Result);
+            while (Errors.Peek() != -1)
             {
                 Res = false;
-                String Tmp = Exec.StandardError.ReadLine().Trim();
+                String Tmp = Errors.ReadLine().Trim();
                 if (Tmp.Length > 0) Logger.Instanse.WriteLine($"Err: {Tmp}");
             }
             Exec.Close();
@@ -83,9 +87,9 @@ namespace Updater.Database.Data
             Params_.Append($"-d {Params.DataBaseName} ");
             if (Params.ConnectionType == ConfigureParams.DBConnectionType.Windows) Params_.Append("-E ");
             else Params_.Append($"-U {Params.DataUserName} -P {Params.DataPassword} ");
-            // The query goes inside double quotes on the command line, so a double quote in it
-            // ends the argument early.
-            Params_.Append($"-Q \"{Query}\" ");
+            // The query goes inside double quotes on the command line, with its own double quotes
+            // escaped.
+            Params_.Append($"-Q \"{Query.Replace("\"", "\\\"")}\" ");
             Params_.Append("-b -r1 -t 30 -f 1251 -fo:866 -fi:1251 ");
 
             ProcessStartInfo Info = new ProcessStartInfo(@Path.Combine(Params.PathUtils, @"Externals\SqlCmd\sqlcmd.exe"), Params_.ToString());
@@ -110,16 +114,18 @@ namespace Updater.Database.Data
             string LogArguments = Info.Arguments.Replace($"-P {Params.DataPassword} ", "-P ***** ");
             Logger.Instanse.WriteLine($"Execute : {Info.FileName} {LogArguments}");
             Boolean Res = Exec.Start();
+            var ErrorText = Exec.StandardError.ReadToEndAsync();
             while (!Exec.StandardOutput.EndOfStream)
             {
                 String Tmp = Exec.StandardOutput.ReadLine().Trim();
                 if (Tmp.Length > 0) Logger.Instanse.WriteLine($"Out: {Tmp}");
             }
 
-            while (!Exec.StandardError.EndOfStream)
+            StringReader Errors = new StringReader(ErrorText.Result);
+            while (Errors.Peek() != -1)
             {
                 Res = false;
-                String Tmp = Exec.StandardError.ReadLine().Trim();
+                String Tmp = Errors.ReadLine().Trim();
                 if (Tmp.Length > 0) Logger.Instanse.WriteLine($"Err: {Tmp}");
             }
             Exec.Close();
@@ -132,14 +138,14 @@ namespace Updater.Database.Data
             Info.UseShellExecute = false;
             Info.CreateNoWindow = true;
             Info.WindowStyle = ProcessWindowStyle.Hidden;
-            Info.RedirectStandardError = Info.RedirectStandardOutput = true;
+            Info.RedirectStandardError = Info.RedirectStandardOutput = false;
 
             Process Exec = new Process();
             Exec.StartInfo = Info;
 
             Logger.Instanse.WriteLine($"Execute : {Info.FileName} {Info.Arguments}");
             // Start only reports whether the process launched; it is closed right away without
-            // waiting or reading output.
+            // waiting, and its output goes where this program's goes.
             Boolean Res = Exec.Start();
             Exec.Close();
             return Res;

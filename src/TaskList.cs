@@ -235,12 +235,10 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/Common")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                // This removes the first ScriptPath-length characters from a path that is already
-                // relative. For "Tables\t.sql" with ScriptPath "C:\s", 4 characters are cut,
-                // giving "es\t.sql". The output layout and the startup list therefore depend on
-                // this exact trimming. A relative path shorter than ScriptPath throws.
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Remove(0, _SourcePath.Length));
-                string FilePath = x.InnerText.Remove(0, _SourcePath.Length);
+                // ScriptPath is cut off a full path; a path that ItemsDataToXML already made
+                // relative, such as "Tables\t.sql" for ScriptPath "C:\s", is kept as it is.
+                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
                 string _OutPathfile = Path.GetDirectoryName(_path);
                 if (!Directory.Exists(_OutPathfile))
                     Directory.CreateDirectory(_OutPathfile);
@@ -265,8 +263,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/Init")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Remove(0, _SourcePath.Length));
-                string FilePath = x.InnerText.Remove(0, _SourcePath.Length);
+                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
                 string _OutPathfile = Path.GetDirectoryName(_path);
                 if (!Directory.Exists(_OutPathfile))
                     Directory.CreateDirectory(_OutPathfile);
@@ -286,8 +284,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/PreUpdate")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Remove(0, _SourcePath.Length));
-                string FilePath = x.InnerText.Remove(0, _SourcePath.Length);
+                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
 
                 Logger.Instanse.WriteLine(string.Format("Источник : {0} \n Результат : {1}", FileName, _path));
 
@@ -310,8 +308,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/PostUpdate")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Remove(0, _SourcePath.Length));
-                string FilePath = x.InnerText.Remove(0, _SourcePath.Length);
+                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
 
                 Logger.Instanse.WriteLine(string.Format("Источник : {0} \n Результат : {1}", FileName, _path));
 
@@ -327,6 +325,7 @@ namespace Updater.Database.Data
                 _PostUpdateXML.AppendChild(_item);
             });
             //сохранить файл для обработки
+            Directory.CreateDirectory(Path.Combine(_Path, "Data"));
             startupdoc.Save(Path.Combine(_Path, "Data", "scripts.xml"));
         }
 

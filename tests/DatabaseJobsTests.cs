@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using Updater.Database.Data;
 using Xunit;
@@ -33,9 +34,9 @@ namespace Updater.Database.Tests
             Assert.Equal(0, Image.ExitCode);
             XmlDocument model = Load("Data/model.xml");
             Assert.Equal("dbo.Customers | Card xml -1 0 0 True False , Email varchar 100 0 0 True False , Id int 4 10 0 False True , Name nvarchar 100 0 0 False False  | Id 1 1 | "
-                + "PK_Customers, UQ_Customers_Email |  |  | IX_Customers_Name NONCLUSTERED Name,\n"
+                + "PK_Customers 1 0 0 0 0, UQ_Customers_Email 0 1 0 0 0 |  |  | IX_Customers_Name NONCLUSTERED Name,\n"
                 + "dbo.Orders | CustomerId int 4 10 0 False False , Id int 4 10 0 False True , Note nvarchar MAX 0 0 True False , Total numeric 9 12 2 False False (0) | Id 10 5 | "
-                + "CK_Orders_Total, DF_Orders_Total, FK_Orders_Customers, PK_Orders | FK_Orders_Customers CustomerId Customers Id | "
+                + "CK_Orders_Total 0 0 0 1 0, DF_Orders_Total 0 0 0 0 1, FK_Orders_Customers 0 0 1 0 0, PK_Orders 1 0 0 0 0 | FK_Orders_Customers CustomerId Customers Id | "
                 + "CK_Orders_Total (Total >= 0) | IX_Orders_Customer NONCLUSTERED CustomerId,", Image.Shape(model));
             Assert.Contains("CREATE VIEW dbo.CustomerOrders", model.SelectSingleNode("UpdateList/Objects/Object").InnerText);
 
@@ -69,12 +70,13 @@ namespace Updater.Database.Tests
         {
             var database = new ProcessDatabase(Image.Params("ShopUpdate"), null);
             database.StartCreateDatabase("ShopUpdate");
-            database.FreeScriptExecute("CREATE TABLE dbo.Customers (Id INT IDENTITY NOT NULL, Name NVARCHAR(10) NOT NULL, Obsolete INT NULL, "
+            database.FreeScriptExecute("CREATE TABLE dbo.Customers (Id INT IDENTITY NOT NULL, NAME NVARCHAR(10) NOT NULL, Obsolete INT NULL, "
                 + "CONSTRAINT PK_Customers PRIMARY KEY (Id)); CREATE INDEX IX_Customers_Name ON dbo.Customers (Name);");
 
             Assert.Equal(0, Image.Run("Updater.Database.Example.exe", $"{Image.Server} ShopUpdate sa secret Update").ExitCode);
             XmlDocument updated = Image.Model("ShopUpdate");
-            Assert.Equal(Image.Shape(Load("Data/model.xml")), Image.Shape(updated));
+            // NAME differs from the model's Name only in case: it is altered in place, not dropped with its data.
+            Assert.Equal(Image.Shape(Load("Data/model.xml")).Replace("Name nvarchar", "NAME nvarchar"), Image.Shape(updated));
 
             Assert.Equal(0, Image.Run("Updater.Database.Example.exe", $"{Image.Server} ShopUpdate sa secret Update").ExitCode);
             Assert.Equal(updated.OuterXml, Image.Model("ShopUpdate").OuterXml);
@@ -104,6 +106,11 @@ namespace Updater.Database.Tests
                 Image.Shape(Image.Model("Scratch")));
             // A failing script reports false: sqlcmd's errors come on its standard error.
             Assert.False(database.FreeFileScriptExecute(script, true));
+            // More errors than a pipe holds, while sqlcmd's standard output is still open.
+            File.WriteAllText(script, string.Concat(Enumerable.Repeat("DROP INDEX IX ON dbo.Missing;\n", 1000)));
+            var manyErrors = Task.Run(() => database.FreeFileScriptExecute(script, false));
+            Assert.True(manyErrors.Wait(60000));
+            Assert.False(manyErrors.Result);
 
             database.StartDropDatabase("Scratch");
             Assert.Throws<SqlException>(() => Image.Model("Scratch"));

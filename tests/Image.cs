@@ -120,7 +120,7 @@ CREATE INDEX IX_Customers_Name ON dbo.Customers (Name);");
 
         /// <summary>
         /// What the jobs must carry over from an image to a database: tables, their columns with
-        /// types, lengths and nullability, identities, defaults, constraint names, references, checks and indexes.
+        /// types, lengths and nullability, identities, defaults, constraint names and kinds, references, checks and indexes.
         /// </summary>
         public static string Shape(XmlDocument model) => string.Join("\n", model.SelectNodes("UpdateList/Tables/Table").OfType<XmlElement>()
             .OrderBy(x => x.GetAttribute("name")).Select(table => string.Join(" | ", new[]
@@ -128,7 +128,7 @@ CREATE INDEX IX_Customers_Name ON dbo.Customers (Name);");
                 table.GetAttribute("schema") + "." + table.GetAttribute("name"),
                 List(table, "Columns/Column", "name", "typename", "max_length", "precision", "scale", "is_nullable", "is_identity", "defaultvalue"),
                 List(table, "Identitys/Identity", "name", "seed_value", "increment_value"),
-                List(table, "Constraints/Constraint", "name"),
+                List(table, "Constraints/Constraint", "name", "primarykey", "uniquekey", "referencekey", "checkkey", "defaultkey"),
                 List(table, "References/Reference", "name", "ownercolumn_name", "slavetable_name", "slavecolumn_name"),
                 List(table, "Checks/Check", "name", "definition"),
                 List(table, "Indexes/Index", "name", "indextype", "items")

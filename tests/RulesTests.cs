@@ -43,6 +43,26 @@ namespace Updater.Database.Tests
         }
 
         [Fact]
+        public void TaskListWithRelativeEntriesIsCopiedIntoFreshFolder()
+        {
+            string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(root, "Common"));
+            File.WriteAllText(Path.Combine(root, "Common", "a.sql"), "SET NOCOUNT ON;");
+            // ItemsDataToXML keeps entries relative when ScriptsPath has no trailing separator.
+            string task = Path.GetTempFileName();
+            File.WriteAllText(task, $"<DataItems><ScriptPath>{root}</ScriptPath><Items><Common>Common/a.sql</Common></Items></DataItems>");
+
+            TaskList.MakeOutTaskListWithData(output, task);
+
+            Assert.Equal("SET NOCOUNT ON;", File.ReadAllText(Path.Combine(output, "Scripts", "Common", "a.sql")));
+            Assert.Equal("Common/a.sql", Node(File.ReadAllText(Path.Combine(output, "Data", "scripts.xml"))).SelectSingleNode("Common/File").InnerText);
+            Directory.Delete(root, true);
+            Directory.Delete(output, true);
+            File.Delete(task);
+        }
+
+        [Fact]
         public void ConfigurationAttributesIgnoreCaseAndMissingFileKeepsDefaults()
         {
             var data = new ConfigureParams();
