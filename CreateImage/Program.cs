@@ -22,10 +22,9 @@ namespace Updater.Database.CreateImage
             UpdaterList Model = new UpdaterList();
             Model.AddTablesInfo(Process.LoadTablesInfo());
             Model.AddObjectsInfo(TaskFileName);
-            Directory.CreateDirectory(Path.Combine(Params.OutputFileName, "Data"));
-            File.WriteAllText(Path.Combine(Params.OutputFileName, "Data", "model.xml"), Model.ToString());
-
+            // MakeOutTaskListWithData creates the output folder with Data and Scripts.
             TaskList.MakeOutTaskListWithData(Params.OutputFileName, TaskFileName);
+            File.WriteAllText(Path.Combine(Params.OutputFileName, "Data", "model.xml"), Model.ToString());
             Process.StartDropDatabase(Params.DataBaseName);
             return 0;
         }

@@ -237,8 +237,8 @@ namespace Updater.Database.Data
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
                 // ScriptPath is cut off a full path; a path that ItemsDataToXML already made
                 // relative, such as "Tables\t.sql" for ScriptPath "C:\s", is kept as it is.
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
-                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath, StringComparison.Ordinal) ? _SourcePath.Length : 0);
+                string _path = Path.Combine(ScriptOutPath, FilePath);
                 string _OutPathfile = Path.GetDirectoryName(_path);
                 if (!Directory.Exists(_OutPathfile))
                     Directory.CreateDirectory(_OutPathfile);
@@ -263,8 +263,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/Init")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
-                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath, StringComparison.Ordinal) ? _SourcePath.Length : 0);
+                string _path = Path.Combine(ScriptOutPath, FilePath);
                 string _OutPathfile = Path.GetDirectoryName(_path);
                 if (!Directory.Exists(_OutPathfile))
                     Directory.CreateDirectory(_OutPathfile);
@@ -284,8 +284,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/PreUpdate")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
-                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath, StringComparison.Ordinal) ? _SourcePath.Length : 0);
+                string _path = Path.Combine(ScriptOutPath, FilePath);
 
                 Logger.Instanse.WriteLine(string.Format("Источник : {0} \n Результат : {1}", FileName, _path));
 
@@ -308,8 +308,8 @@ namespace Updater.Database.Data
             doc.SelectNodes("DataItems/Items/PostUpdate")?.OfType<XmlNode>()?.ToList()?.ForEach(x =>
             {
                 string FileName = Path.Combine(_SourcePath, x.InnerText);
-                string _path = Path.Combine(ScriptOutPath, x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0));
-                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath) ? _SourcePath.Length : 0);
+                string FilePath = x.InnerText.Substring(x.InnerText.StartsWith(_SourcePath, StringComparison.Ordinal) ? _SourcePath.Length : 0);
+                string _path = Path.Combine(ScriptOutPath, FilePath);
 
                 Logger.Instanse.WriteLine(string.Format("Источник : {0} \n Результат : {1}", FileName, _path));
 
