@@ -119,7 +119,7 @@ CREATE INDEX IX_Customers_Name ON dbo.Customers (Name);");
         }
 
         /// <summary>
-        /// What the jobs must carry over from an image to a database: tables, their columns with
+        /// What an update must carry over from an image to a database: tables, their columns with
         /// types, lengths and nullability, identities, defaults, constraint names and kinds, references, checks and indexes.
         /// </summary>
         public static string Shape(XmlDocument model) => string.Join("\n", model.SelectNodes("UpdateList/Tables/Table").OfType<XmlElement>()

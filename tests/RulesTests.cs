@@ -9,7 +9,7 @@ using Xunit;
 namespace Updater.Database.Tests
 {
     /// <summary>
-    /// The rules that the image program rests on, and the small public calls (jobs 6 and 7).
+    /// The rules that the image program rests on, and the small public calls.
     /// </summary>
     public class RulesTests
     {

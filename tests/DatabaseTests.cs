@@ -10,14 +10,14 @@ using Xunit;
 namespace Updater.Database.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5 through the SQL Server stand-in: the image program, the update example and
-    /// ProcessDatabase's own calls.
+    /// The image program, the update example and ProcessDatabase's own calls, through the SQL
+    /// Server stand-in.
     /// </summary>
-    public class DatabaseJobsTests : IClassFixture<Image>
+    public class DatabaseTests : IClassFixture<Image>
     {
         readonly Image Image;
 
-        public DatabaseJobsTests(Image image) { Image = image; }
+        public DatabaseTests(Image image) { Image = image; }
 
         static XmlDocument Load(string name)
         {
