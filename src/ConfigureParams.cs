@@ -92,7 +92,7 @@ namespace Updater.Database.Data
         public static void PrintConfigureKeys()
         {
             Console.WriteLine("Welvovel Soft & Copyright 2023");
-            Console.WriteLine(string.Format("Execute : {0}.exe [arg1]", Assembly.GetEntryAssembly().ManifestModule.Assembly.GetName().Name));
+            Console.WriteLine(string.Format("Execute : {0}.exe [arg1]", Assembly.GetEntryAssembly().GetName().Name));
             Console.WriteLine("~~~~~~~~~~~~~~~~~~~~~~");
             Console.WriteLine("arg1 = Файл конфигурации");
 

@@ -252,7 +252,7 @@ namespace Updater.Database.Data
 
                         _ColumnsModelDB.ForEach(_x =>
                         {
-                            XmlNode _y = _ColumnsModel.Find(x => x.Attributes["name"].Value.ToString().ToUpper() == _x["name"].ToString().ToUpper());
+                            XmlNode _y = _ColumnsModel.Find(x => x.Attributes["name"].Value.ToUpper() == _x["name"].ToString().ToUpper());
                             if (_y == null)
                             {
                                 p.FreeScriptExecute((string.Format("ALTER TABLE [{0}].[{1}] DROP COLUMN [{2}];", _tableDB["schema"], _tableDB["name"], _x["name"])));
@@ -272,9 +272,6 @@ namespace Updater.Database.Data
         /// </summary>
         private string PrepareColumn(XmlNode _modelTable, XmlNode _modelColumn)
         {
-            string result = "";
-            string columnDefinition = "";
-
             var _type = _modelColumn.Attributes["typename"].Value;
             var _constraint = "";
             var _nullable = "";
@@ -339,9 +336,7 @@ namespace Updater.Database.Data
             {
                 _check += string.Format(" CONSTRAINT {0} CHECK {1} ", _modelColumnCheck.Attributes["name"].Value, _modelColumnCheck.Attributes["definition"].Value);
             });
-            columnDefinition += string.Format("{0} {1} {2} {3} {4} {5}", _modelColumn.Attributes["name"].Value, _type, _nullable, _identity, _constraint, _check);
-            result += columnDefinition;
-            return result;
+            return string.Format("{0} {1} {2} {3} {4} {5}", _modelColumn.Attributes["name"].Value, _type, _nullable, _identity, _constraint, _check);
         }
 
         private void StartProcessTables()
@@ -387,7 +382,7 @@ namespace Updater.Database.Data
                         {
                             // Column names are compared without regard to case here, as in the
                             // drop step.
-                            if (_columnsDB == null || (_columnsDB != null && _columnsDB.FindAll(x => x["name"].ToString().ToUpper() == _modelColumn.Attributes["name"].Value.ToString().ToUpper()).Count == 0))
+                            if (_columnsDB == null || (_columnsDB != null && _columnsDB.FindAll(x => x["name"].ToString().ToUpper() == _modelColumn.Attributes["name"].Value.ToUpper()).Count == 0))
                             {
                                 _newColumns.Add(string.Format("{0} ADD {1}", _HeaderTable, PrepareColumn(_modelTable, _modelColumn)));
                             }

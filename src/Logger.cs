@@ -22,8 +22,7 @@ namespace Updater.Database.Data
                 // date, so lines written after midnight go to the next day's file.
                 String _CurrentPath = System.IO.Path.Combine(new FileInfo(System.Reflection.Assembly.GetEntryAssembly().Location).Directory.ToString(), "Logs", System.DateTime.Now.ToString("yyyy_MM_dd"));
                 if (!System.IO.Directory.Exists(_CurrentPath)) System.IO.Directory.CreateDirectory(_CurrentPath);
-                Logger Res = new Logger(System.IO.Path.Combine(_CurrentPath, "Logger.log"));
-                return Res;
+                return new Logger(System.IO.Path.Combine(_CurrentPath, "Logger.log"));
             }
         }
 

@@ -29,7 +29,7 @@ namespace Updater.Database.Data
             // console output encodings.
             Params_.Append("-b -r1 -t 30 -f 1251 -fo:866 -fi:1251 ");
 
-            ProcessStartInfo Info = new ProcessStartInfo(@Path.Combine(Params.PathUtils, @"Externals\SqlCmd\SQLCMD.EXE"), Params_.ToString());
+            ProcessStartInfo Info = new ProcessStartInfo(Path.Combine(Params.PathUtils, @"Externals\SqlCmd\SQLCMD.EXE"), Params_.ToString());
             Info.UseShellExecute = false;
             Info.CreateNoWindow = true;
             Info.WindowStyle = ProcessWindowStyle.Hidden;
@@ -92,7 +92,7 @@ namespace Updater.Database.Data
             Params_.Append($"-Q \"{Query.Replace("\"", "\\\"")}\" ");
             Params_.Append("-b -r1 -t 30 -f 1251 -fo:866 -fi:1251 ");
 
-            ProcessStartInfo Info = new ProcessStartInfo(@Path.Combine(Params.PathUtils, @"Externals\SqlCmd\sqlcmd.exe"), Params_.ToString());
+            ProcessStartInfo Info = new ProcessStartInfo(Path.Combine(Params.PathUtils, @"Externals\SqlCmd\sqlcmd.exe"), Params_.ToString());
             Info.UseShellExecute = false;
             Info.CreateNoWindow = true;
             Info.WindowStyle = ProcessWindowStyle.Hidden;
