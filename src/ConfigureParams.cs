@@ -51,8 +51,8 @@ namespace Updater.Database.Data
         {
             var result = new ConfigureParams();
             string CurrentDir = Directory.GetCurrentDirectory();
-            string ConfPAth = Path.Combine(CurrentDir, DefaultConfigFileName);
-            var dataNode = LoadXMLFile(ConfPAth).SelectNodes("Schema/DbSchema");
+            string ConfPath = Path.Combine(CurrentDir, DefaultConfigFileName);
+            var dataNode = LoadXMLFile(ConfPath).SelectNodes("Schema/DbSchema");
             // With no Schema/DbSchema node every field keeps its default: empty strings and
             // Windows authentication.
             if (dataNode == null || dataNode.Count == 0)

@@ -2,7 +2,7 @@ namespace Updater.Database.Data
 {
     public class DBUpdateParams
     {
-        #region enum enConnectionType
+        #region enum SqlConnectionType
         //Параметры настройки соединения с базой данных
         public enum SqlConnectionType { windows, sql } ;
         public string ServerName { get; set; }

@@ -247,10 +247,10 @@ namespace Updater.Database.Data
                     tableDB.OfType<DataRow>().ToList().ForEach(_tableDB =>
                     {
                         // Из нашего дкумента  выводим структуру текущих колонок данной таблицы
-                        var _ColumnsModelDB = (dbInfo.Tables[1].Select(string.Format("object_id={0}", _tableDB["object_Id"])))?.OfType<DataRow>().ToList() ?? new List<DataRow>();
+                        var _ColumnsDB = (dbInfo.Tables[1].Select(string.Format("object_id={0}", _tableDB["object_Id"])))?.OfType<DataRow>().ToList() ?? new List<DataRow>();
                         List<XmlNode> _ColumnsModel = _table.SelectNodes(@"Columns/Column").OfType<XmlNode>().ToList();
 
-                        _ColumnsModelDB.ForEach(_x =>
+                        _ColumnsDB.ForEach(_x =>
                         {
                             XmlNode _y = _ColumnsModel.Find(x => x.Attributes["name"].Value.ToUpper() == _x["name"].ToString().ToUpper());
                             if (_y == null)
@@ -313,10 +313,10 @@ namespace Updater.Database.Data
 
             if (_modelColumn.Attributes["is_identity"].Value.ToUpper() == "TRUE")
             {
-                List<XmlNode> _IdentyEnty = _modelTable.SelectNodes("Identitys/Identity").OfType<XmlNode>().ToList().Where(x => x.Attributes["name"].Value == _modelColumn.Attributes["name"].Value && x.Attributes["column_id"].Value == _modelColumn.Attributes["column_id"].Value).ToList();
+                List<XmlNode> _IdentityEntries = _modelTable.SelectNodes("Identitys/Identity").OfType<XmlNode>().ToList().Where(x => x.Attributes["name"].Value == _modelColumn.Attributes["name"].Value && x.Attributes["column_id"].Value == _modelColumn.Attributes["column_id"].Value).ToList();
                 // With no matching Identity entry, seed 1 and increment 1 are used.
-                if (_IdentyEnty == null || _IdentyEnty.Count == 0) _identity = "IDENTITY (1, 1) ";
-                else _identity = string.Format("IDENTITY ({0}, {1}) ", _IdentyEnty[0].Attributes["seed_value"].Value, _IdentyEnty[0].Attributes["increment_value"].Value);
+                if (_IdentityEntries == null || _IdentityEntries.Count == 0) _identity = "IDENTITY (1, 1) ";
+                else _identity = string.Format("IDENTITY ({0}, {1}) ", _IdentityEntries[0].Attributes["seed_value"].Value, _IdentityEntries[0].Attributes["increment_value"].Value);
             }
 
             // Only column-level, non-reference constraints are placed inline. Table-level keys and
@@ -496,17 +496,17 @@ namespace Updater.Database.Data
                 // Пробегаем по Defaultам и если у них есть определение - то формируем ALTER
                 _modelTable.SelectNodes(@"Constraints/Constraint").OfType<XmlNode>().ToList().Where(x => x.Attributes["defaultkey"].Value == "1").ToList().ForEach(_modeldefaultConstraint =>
                 {
-                    var _modelColumnW = (_modelTable.SelectNodes(@"Columns/Column").OfType<XmlNode>().ToList().Find(x => x.Attributes["column_id"].Value == _modeldefaultConstraint.Attributes["column_id"].Value
+                    var _modelColumn = (_modelTable.SelectNodes(@"Columns/Column").OfType<XmlNode>().ToList().Find(x => x.Attributes["column_id"].Value == _modeldefaultConstraint.Attributes["column_id"].Value
                         && x.Attributes["name"].Value == _modeldefaultConstraint.Attributes["columnname"].Value
                         && x.Attributes["defaultvalue"].Value != ""));
-                    if (_modelColumnW == null) return;
+                    if (_modelColumn == null) return;
 
                     _query += string.Format("ALTER TABLE [{0}].[{1}] ADD CONSTRAINT [{2}] DEFAULT{3} for [{4}];\n",
                         _modelTable.Attributes["schema"].Value,
                         _modelTable.Attributes["name"].Value,
                          _modeldefaultConstraint.Attributes["name"].Value,
-                         _modelColumnW.Attributes["defaultvalue"].Value,
-                         _modelColumnW.Attributes["name"].Value);
+                         _modelColumn.Attributes["defaultvalue"].Value,
+                         _modelColumn.Attributes["name"].Value);
                 });
 
                 // UNIQUE, PRIMARY

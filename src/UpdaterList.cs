@@ -198,11 +198,11 @@ namespace Updater.Database.Data
             // The document is saved to a random temp file and read back as UTF-8. The result
             // therefore includes the XML declaration that Save writes, which OuterXml would not
             // include. The temp file is deleted afterwards.
-            string TaskFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string TempFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             string res = string.Empty;
-            Document.Save(TaskFileName);
-            res = File.ReadAllText(TaskFileName, Encoding.UTF8);
-            File.Delete(TaskFileName);
+            Document.Save(TempFileName);
+            res = File.ReadAllText(TempFileName, Encoding.UTF8);
+            File.Delete(TempFileName);
             return res;
         }
     }
