@@ -267,6 +267,16 @@ namespace Updater.Database.Data
         }
 
         /// <summary>
+        /// The length a model column's type is declared with. max_length is in bytes as the
+        /// catalog gives it (MAX for -1); nvarchar stores 2 bytes per character, so its length is
+        /// half of it.
+        /// </summary>
+        private static string ColumnLength(XmlNode _modelColumn)
+        {
+            return _modelColumn.Attributes["systypename"].Value.ToUpper() != "NVARCHAR" || _modelColumn.Attributes["max_length"].Value == "MAX" ? _modelColumn.Attributes["max_length"].Value : (int.Parse(_modelColumn.Attributes["max_length"].Value) / 2).ToString();
+        }
+
+        /// <summary>
         /// Builds one column definition for CREATE TABLE or ALTER TABLE ADD, with its type,
         /// nullability, identity, inline constraints and column checks.
         /// </summary>
@@ -289,9 +299,7 @@ namespace Updater.Database.Data
                     case "NVARCHAR":
                     case "VARBINARY":
                     case "NVARBINARY":
-                        // max_length is in bytes as the catalog gives it (MAX for -1); nvarchar
-                        // stores 2 bytes per character, so its length is half of it.
-                        _type += string.Format("({0})", _modelColumn.Attributes["systypename"].Value.ToUpper() != "NVARCHAR" || _modelColumn.Attributes["max_length"].Value == "MAX" ? _modelColumn.Attributes["max_length"].Value : (int.Parse(_modelColumn.Attributes["max_length"].Value) / 2).ToString());
+                        _type += string.Format("({0})", ColumnLength(_modelColumn));
                         break;
                     case "NUMERIC":
                         _type += string.Format("({0},{1})",
@@ -454,7 +462,7 @@ namespace Updater.Database.Data
                                 case "NVARCHAR":
                                 case "VARBINARY":
                                 case "NVARBINARY":
-                                    Type += string.Format("({0})", _columnTable.Attributes["systypename"].Value.ToUpper() != "NVARCHAR" || _columnTable.Attributes["max_length"].Value == "MAX" ? _columnTable.Attributes["max_length"].Value : (int.Parse(_columnTable.Attributes["max_length"].Value) / 2).ToString());
+                                    Type += string.Format("({0})", ColumnLength(_columnTable));
                                     break;
                                 case "NUMERIC":
                                     Type += string.Format("({0},{1})",
